@@ -57,7 +57,12 @@ namespace SqlGuard.Ssms
 
                 await package.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
 
-                InfoBarModel model = CreateModel();
+                InfoBarModel model = CreateModel(Strings.RatingPromptText, new[]
+                {
+                    new InfoBarHyperlink(Strings.RatingVote, ActionVote),
+                    new InfoBarHyperlink(Strings.RatingLater, ActionLater),
+                    new InfoBarHyperlink(Strings.RatingNever, ActionNever)
+                });
 
                 // Only counted as shown when the bar is actually displayed, so a failed attempt
                 // does not use a prompt.
@@ -86,18 +91,12 @@ namespace SqlGuard.Ssms
 
         // Osobna metoda (NoInlining), zeby typy InfoBar ladowaly sie dopiero przy wywolaniu.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static InfoBarModel CreateModel()
+        internal static InfoBarModel CreateModel(string text, InfoBarHyperlink[] actions)
         {
             try
             {
                 // Konstruktor InfoBarModel szukany po typach parametrow - rozni sie miedzy wersjami VS.
-                var spans = new[] { new InfoBarTextSpan(Strings.RatingPromptText) };
-                var actions = new[]
-                {
-                    new InfoBarHyperlink(Strings.RatingVote, ActionVote),
-                    new InfoBarHyperlink(Strings.RatingLater, ActionLater),
-                    new InfoBarHyperlink(Strings.RatingNever, ActionNever)
-                };
+                var spans = new[] { new InfoBarTextSpan(text) };
                 var ctor = typeof(InfoBarModel).GetConstructors().FirstOrDefault(c =>
                     {
                         var p = c.GetParameters();

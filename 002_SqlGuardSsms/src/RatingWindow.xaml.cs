@@ -22,7 +22,7 @@ namespace SqlGuard.Ssms
         private readonly Button[] _stars = new Button[5];
         private readonly IRatingSender _sender;
         /// <summary>
-        /// Stays 0 until a star is clicked, which Validate reports as MissingStars.
+        /// Stays 0 until a star is clicked, which Validate reports as StarsRequired.
         /// </summary>
         private int _rating;
         /// <summary>
@@ -131,9 +131,9 @@ namespace SqlGuard.Ssms
             // Any validation result not listed here, including success, falls through to sending.
             switch (request.Validate())
             {
-                case RatingValidationError.MissingStars: ShowError(Strings.RatingErrStars); return;
-                case RatingValidationError.PublishWithoutNameRole: ShowError(Strings.RatingErrNameRole); return;
-                case RatingValidationError.InvalidEmail: ShowError(Strings.RatingErrEmail); return;
+                case RatingValidationError.StarsRequired: ShowError(Strings.RatingErrStars); return;
+                case RatingValidationError.NameAndRoleRequired: ShowError(Strings.RatingErrNameRole); return;
+                case RatingValidationError.EmailInvalid: ShowError(Strings.RatingErrEmail); return;
             }
 
             // Disables the whole form and both buttons so nothing changes mid-send.

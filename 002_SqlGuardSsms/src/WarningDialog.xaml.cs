@@ -90,12 +90,12 @@ namespace SqlGuard.Ssms
 
             // A single object gets one unlabelled box; several objects each get a labelled box,
             // and every one must be typed to enable running.
-            if (requirement.Mode == ConfirmationMode.ObjectName && requirement.Objects.Count == 1)
+            if (requirement.Mode == ConfirmationMode.PerObject && requirement.Objects.Count == 1)
             {
                 ConfirmLabel.Text = Strings.WarnConfirmPrompt(requirement.Objects[0]);
                 AddConfirmField(requirement.Objects[0], showName: false);
             }
-            else if (requirement.Mode == ConfirmationMode.ObjectName)
+            else if (requirement.Mode == ConfirmationMode.PerObject)
             {
                 ConfirmLabel.Text = Strings.WarnConfirmPromptMany(requirement.Objects.Count);
                 foreach (var name in requirement.Objects)
