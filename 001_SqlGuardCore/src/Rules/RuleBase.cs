@@ -33,8 +33,8 @@ public abstract class RuleBase : IRule
         foreach (var finding in EvaluateCore(statement, context))
         {
             // The bypass is checked per finding, so one statement can keep some findings and drop
-            // others.
-            if (context.IsRuleBypassed(Id, finding.AffectedObject))
+            // others. Whitelist entries count only for rules that apply to the table whitelist.
+            if (context.IsRuleBypassed(Id, finding.AffectedObject, AppliesToTableWhitelist))
                 continue;
             yield return new RuleResult(Id, severity, finding.Message, new[] { finding.AffectedObject }, finding.AffectedDatabase);
         }

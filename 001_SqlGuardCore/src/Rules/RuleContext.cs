@@ -14,10 +14,13 @@ public class RuleContext
     /// </summary>
     public HashSet<string> SessionBypassKeys { get; set; } = new HashSet<string>();
 
-    public bool IsRuleBypassed(string ruleId, string affectedObject)
+    public bool IsRuleBypassed(string ruleId, string affectedObject, bool appliesToTableWhitelist = true)
     {
         if (SessionBypassKeys.Contains($"{ruleId}|{affectedObject}"))
             return true;
+
+        if (!appliesToTableWhitelist)
+            return false;
 
         foreach (var entry in Settings.TableWhitelist)
         {
