@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -51,7 +52,7 @@ namespace SqlGuard.Ssms
         {
             var eventId = Guid.NewGuid().ToString("N");
             // UTC with a trailing Z and milliseconds, for example 2024-05-01T08:30:00.123Z.
-            var timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+            var timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
             var frames = ParseFrames(ex);
 
             var payload = new StringBuilder();
