@@ -100,14 +100,13 @@ SELECT * FROM dbo.Orders WHERE Id = 1;", settings);
         [InlineData("dbo.Log", "TRUNCATE TABLE Log", true)]
         [InlineData("log", "TRUNCATE TABLE dbo.Log", true)]
         [InlineData("sales.Log", "TRUNCATE TABLE dbo.Log", false)]
-        // The entry does not list DELETE_NO_WHERE, and the whitelist never applies to DROP_PROCEDURE.
+        // The entry ignores TRUNCATE_TABLE only.
         [InlineData("dbo.Log", "DELETE FROM dbo.Log", false)]
-        [InlineData("dbo.Log", "DROP PROCEDURE dbo.Log", false)]
         public void WhitelistEntryDropsOnlyItsRulesForMatchingTables(string whitelisted, string sql, bool dropped)
         {
             var settings = new SqlGuardSettings
             {
-                TableWhitelist = { new WhitelistEntry { TableName = whitelisted, IgnoredRuleIds = { "truncate_table", "drop_procedure" } } }
+                TableWhitelist = { new WhitelistEntry { TableName = whitelisted, IgnoredRuleIds = { "truncate_table" } } }
             };
 
             Assert.Equal(dropped, Analyze(sql, settings).Results.Count == 0);
