@@ -1,4 +1,5 @@
 using System;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.OLE.Interop;
 
 namespace SqlGuard.Ssms
@@ -23,7 +24,7 @@ namespace SqlGuard.Ssms
 
         public int QueryStatus(ref Guid pguidCmdGroup, uint cCmds, OLECMD[] prgCmds, IntPtr pCmdText)
         {
-            return unchecked((int)0x80004001u); // E_NOTIMPL
+            return VSConstants.E_NOTIMPL;
         }
 
         public int Exec(ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
@@ -38,7 +39,7 @@ namespace SqlGuard.Ssms
             }
 
             // Reporting not-supported lets the command continue to its real handler.
-            return unchecked((int)0x80040100u); // OLECMDERR_E_NOTSUPPORTED - pass through
+            return (int)Constants.OLECMDERR_E_NOTSUPPORTED;
         }
     }
 }

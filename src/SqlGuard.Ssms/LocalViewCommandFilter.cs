@@ -61,7 +61,7 @@ namespace SqlGuard.Ssms
         {
             // Returned when there is no next target, so nothing further handles the command.
             if (_nextTarget == null)
-                return unchecked((int)0x80040100u); // OLECMDERR_E_NOTSUPPORTED
+                return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 
             return _nextTarget.QueryStatus(ref pguidCmdGroup, cCmds, prgCmds, pCmdText);
         }
@@ -138,7 +138,7 @@ namespace SqlGuard.Ssms
             }
 
             if (_nextTarget == null)
-                return unchecked((int)0x80040100u); // OLECMDERR_E_NOTSUPPORTED
+                return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
 
             return _nextTarget.Exec(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut);
         }
