@@ -84,7 +84,7 @@ namespace SqlGuard.Ssms
                 _stars[i].Tag = i < value ? "on" : null;
             // One or two stars switch the comment prompt and reveal the email field; three or more
             // hide it again.
-            bool low = value <= 2;
+            bool low = value <= RatingRequest.MaxStarsForEmail;
             TbCommentLabel.Text = low ? Strings.RatingWhatsWrong : Strings.RatingCommentLabel;
             EmailPanel.Visibility = low ? Visibility.Visible : Visibility.Collapsed;
             HideError();

@@ -70,9 +70,9 @@ namespace SqlGuard.Ssms
             // in as each estimate arrives.
             ContentRendered += (_, __) => StartRowCountFetches(riskItems);
 
-            // The 5 is handed to ConfirmationRequirement.From together with the analysis; how it
-            // shapes the requirement is decided there.
-            BuildConfirmation(ConfirmationRequirement.From(analysis, 5));
+            // The threshold is handed to ConfirmationRequirement.From together with the analysis;
+            // how it shapes the requirement is decided there.
+            BuildConfirmation(ConfirmationRequirement.From(analysis, ConfirmationRequirement.DefaultPerObjectThreshold));
         }
 
         private void BuildConfirmation(ConfirmationRequirement requirement)
