@@ -165,7 +165,10 @@ namespace SqlGuard.Ssms
         /// 1234567 gives "1.234.567" in Italian and "1,234,567" in English; the severity labels
         /// that follow share the same language switch, except INFO, which is the same in both.
         /// </summary>
-        public static string WarnRowCountValue(long count) => count.ToString("N0", new System.Globalization.CultureInfo(IsIt ? "it-IT" : "en-US")); public static string SeverityCritical => IsIt ? "CRITICO" : "CRITICAL"; public static string SeverityWarning  => IsIt ? "AVVISO"  : "WARNING"; public static string SeverityInfo     => "INFO";
+        public static string WarnRowCountValue(long count) => count.ToString("N0", new System.Globalization.CultureInfo(IsIt ? "it-IT" : "en-US"));
+        public static string SeverityCritical => IsIt ? "CRITICO" : "CRITICAL";
+        public static string SeverityWarning  => IsIt ? "AVVISO"  : "WARNING";
+        public static string SeverityInfo     => "INFO";
         /// <summary>
         /// Read by the BeforeQueryStatus handler each time the menu is shown, so the caption
         /// follows the current language.
