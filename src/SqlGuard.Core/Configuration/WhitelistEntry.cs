@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace SqlGuard.Core.Configuration
 {
     /// <summary>
-    /// Entry per la whitelist di tabelle (FR-032): una tabella puo' ignorare un subset
+    /// Entry per la whitelist di tabelle: una tabella puo' ignorare un subset
     /// di rule pre-esistenti (o tutte, lasciando vuota la lista).
     /// </summary>
     public class WhitelistEntry

@@ -3,7 +3,7 @@ using System;
 namespace SqlGuard.Core.Logging
 {
     /// <summary>
-    /// Astrazione del persistence layer per soddisfare il contratto SNR-1: mai bloccare lo
+    /// Astrazione del persistence layer con un contratto preciso: mai bloccare lo
     /// SSMS parent. Le implementazioni che effettuano persistenza fanno swallow delle
     /// eccezioni interne.
     /// </summary>
