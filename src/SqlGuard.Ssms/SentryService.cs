@@ -61,14 +61,14 @@ namespace SqlGuard.Ssms
             payload.Append("\"timestamp\":\"" + timestamp + "\",");
             payload.Append("\"platform\":\"csharp\",");
             payload.Append("\"level\":\"error\",");
-            payload.Append("\"release\":\"" + J(Release) + "\"");
+            payload.Append("\"release\":\"" + JsonEscape(Release) + "\"");
 
             if (!string.IsNullOrEmpty(context))
-                payload.Append(",\"tags\":{\"context\":\"" + J(context) + "\"}");
+                payload.Append(",\"tags\":{\"context\":\"" + JsonEscape(context) + "\"}");
 
             payload.Append(",\"exception\":{\"values\":[{");
-            payload.Append("\"type\":\"" + J(ex.GetType().FullName) + "\",");
-            payload.Append("\"value\":\"" + J(ex.Message) + "\",");
+            payload.Append("\"type\":\"" + JsonEscape(ex.GetType().FullName) + "\",");
+            payload.Append("\"value\":\"" + JsonEscape(ex.Message) + "\",");
             payload.Append("\"stacktrace\":{\"frames\":[");
             payload.Append(string.Join(",", frames));
             payload.Append("]}");
@@ -89,9 +89,9 @@ namespace SqlGuard.Ssms
             {
                 // Group 1 is the method; file and line appear only when the trace includes debug
                 // info.
-                var function = "\"function\":\"" + J(m.Groups[1].Value.Trim()) + "\"";
+                var function = "\"function\":\"" + JsonEscape(m.Groups[1].Value.Trim()) + "\"";
                 var filename = m.Groups[2].Success
-                    ? ",\"filename\":\"" + J(m.Groups[2].Value) + "\""
+                    ? ",\"filename\":\"" + JsonEscape(m.Groups[2].Value) + "\""
                     : "";
                 var lineno = m.Groups[3].Success
                     ? ",\"lineno\":" + m.Groups[3].Value
@@ -107,7 +107,7 @@ namespace SqlGuard.Ssms
         /// <summary>
         /// Minimal JSON string escaping; null becomes an empty string.
         /// </summary>
-        private static string J(string s)
+        private static string JsonEscape(string s)
         {
             if (s == null) return "";
             return s.Replace("\\", "\\\\")
