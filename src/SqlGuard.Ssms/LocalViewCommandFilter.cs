@@ -133,7 +133,7 @@ namespace SqlGuard.Ssms
                 }
                 catch (Exception ex)
                 {
-                    SqlGuard.Ssms.SentryService.Capture(ex, "LocalViewCommandFilter.Exec");
+                    SentryService.Capture(ex, "LocalViewCommandFilter.Exec");
                 }
             }
 

@@ -132,7 +132,7 @@ namespace SqlGuard.Ssms
             // entries never offer other rule ids.
             foreach (var rule in RuleCatalog.AllRules.Where(r => r.AppliesToTableWhitelist))
             {
-                var chip = new System.Windows.Controls.Primitives.ToggleButton
+                var chip = new ToggleButton
                 {
                     Content = rule.DisplayName,
                     Tag = rule.Id,
@@ -143,8 +143,8 @@ namespace SqlGuard.Ssms
             }
         }
 
-        private IEnumerable<System.Windows.Controls.Primitives.ToggleButton> RuleChips
-            => RuleChipPanel.Children.OfType<System.Windows.Controls.Primitives.ToggleButton>();
+        private IEnumerable<ToggleButton> RuleChips
+            => RuleChipPanel.Children.OfType<ToggleButton>();
 
         private void SelectAllRules_Click(object sender, RoutedEventArgs e
         ) { foreach (var chip in RuleChips) chip.IsChecked = true; }

@@ -126,8 +126,8 @@ namespace SqlGuard.Ssms
 
                 // Sentry is opt-in: the service is disabled unless the user enabled error reporting.
                 SentryService.Init(new JsonSettingsManager(
-                    System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                                           "SqlGuard", "settings.json")).Load().ErrorReportingEnabled);
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                                 "SqlGuard", "settings.json")).Load().ErrorReportingEnabled);
                 // Settings are read here only to decide whether error reporting starts; the same
                 // file is read again wherever the settings are needed later.
                 DiagLog.Write("Settings loaded OK");

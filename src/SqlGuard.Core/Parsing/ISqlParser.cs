@@ -1,5 +1,3 @@
-using SqlGuard.Core.Parsing;
-
 namespace SqlGuard.Core.Parsing
 {
     /// <summary>
