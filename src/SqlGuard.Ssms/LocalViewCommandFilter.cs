@@ -183,9 +183,7 @@ namespace SqlGuard.Ssms
         /// </summary>
         private string GetActiveText()
         {
-            int hrBuffer;
-            IVsTextLines buffer;
-            hrBuffer = _textView.GetBuffer(out buffer);
+            int hrBuffer = _textView.GetBuffer(out IVsTextLines buffer);
 
             if (hrBuffer != VSConstants.S_OK || buffer == null)
             {
